@@ -645,7 +645,7 @@ internal sealed class FlotingSettingsForm : Form
     /// '|'-separated prefix, then a starts-with match, then the first template whose prefixes are
     /// "*". An exact match in a later template beats a prefix match in an earlier one.
     /// </summary>
-    private static FlotingSectionTemplate? FindMatchingTemplate(
+    internal static FlotingSectionTemplate? FindMatchingTemplate(
         string label,
         IReadOnlyList<FlotingSectionTemplate> templates)
     {
@@ -653,7 +653,7 @@ internal sealed class FlotingSettingsForm : Form
         foreach (var template in templates.Where(template => template.LabelPrefixes.Trim() != "*")
                      .OrderBy(template => template.DisplayOrder))
         {
-            var prefixes = template.LabelPrefixes.Split('|', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            var prefixes = template.LabelPrefixes.Split('|').Select(prefix => prefix.Trim()).Where(prefix => prefix.Length > 0);
             if (prefixes.Any(prefix => label.Equals(prefix, StringComparison.OrdinalIgnoreCase)))
             {
                 return template;
@@ -663,7 +663,7 @@ internal sealed class FlotingSettingsForm : Form
         foreach (var template in templates.Where(template => template.LabelPrefixes.Trim() != "*")
                      .OrderBy(template => template.DisplayOrder))
         {
-            var prefixes = template.LabelPrefixes.Split('|', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            var prefixes = template.LabelPrefixes.Split('|').Select(prefix => prefix.Trim()).Where(prefix => prefix.Length > 0);
             if (prefixes.Any(prefix => label.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)))
             {
                 return template;

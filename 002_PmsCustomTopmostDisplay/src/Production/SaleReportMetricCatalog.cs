@@ -26,7 +26,12 @@ namespace PmsCustomTopmostDisplay.Production
             new SaleReportMetric("stock_clearance_priority", "Stock Clearance Priority", true),
             new SaleReportMetric("cross_sell_opportunity", "Cross-Sell Opportunity", true),
             new SaleReportMetric("current_invoice_impact", "Current Invoice Impact", true),
-            new SaleReportMetric("order_value_gap", "Order Value Gap", true)
+            new SaleReportMetric("order_value_gap", "Order Value Gap", true),
+            // These switch on the rows that ProductionDataService builds from the request itself.
+            new SaleReportMetric("current_invoice", "Invoice", true),
+            new SaleReportMetric("current_item_detail", "Item", true),
+            new SaleReportMetric("current_rate", "Current Rate", true),
+            new SaleReportMetric("current_discount", "Current Disc", true)
         };
 
         /// <summary>
