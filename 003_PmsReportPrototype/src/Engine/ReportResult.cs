@@ -43,3 +43,12 @@ public enum ChartKind
     Pie,
     Pareto
 }
+
+public sealed record ReportMetric(string Label, string Value);
+
+/// <summary>
+/// Color is a "#RRGGBB" string; the chart renderer draws the series in it.
+/// </summary>
+public sealed record ReportSeries(string Name, string Color, IReadOnlyList<ReportPoint> Points);
+
+public sealed record ReportPoint(string Label, decimal Value);

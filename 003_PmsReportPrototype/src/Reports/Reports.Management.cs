@@ -1,6 +1,5 @@
 using ClosedXML.Excel;
 using PmsReportPrototype.Library;
-using PmsReportPrototype.Services;
 
 namespace PmsReportPrototype.Reports;
 
