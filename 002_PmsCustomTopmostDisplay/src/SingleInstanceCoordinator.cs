@@ -60,10 +60,13 @@ internal sealed class SingleInstanceCoordinator : IDisposable
             }
 
             writer.Flush();
-            // The running copy answers one byte after it has read everything.
-            return client.ReadByte() == 1;
+            // The running copy answers one byte after it has read everything; a copy that holds the
+            // pipe but does not serve it never answers.
+            var answer = new byte[1];
+            var read = client.ReadAsync(answer, 0, 1);
+            return read.Wait(ConnectTimeoutMs) && read.Result == 1 && answer[0] == 1;
         }
-        catch (Exception exception) when (exception is IOException or TimeoutException or UnauthorizedAccessException)
+        catch (Exception exception) when (exception is IOException or TimeoutException or UnauthorizedAccessException or AggregateException)
         {
             return false;
         }
