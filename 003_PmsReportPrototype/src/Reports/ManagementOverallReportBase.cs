@@ -43,7 +43,10 @@ public abstract class ManagementOverallReportBase : IReportHandler
         }
 
         var main = data.Measures.FirstOrDefault(measure => measure.Kind == MeasureKind.Sale) ?? data.Measures[0];
-        var target = data.Measures.FirstOrDefault(measure => measure.Kind == MeasureKind.Target);
+        // A target column is measured against before a budget or plan column.
+        var targets = data.Measures.Where(measure => measure.Kind == MeasureKind.Target).ToList();
+        var target = targets.FirstOrDefault(measure => JalvanoReportHelpers.Normalize(measure.Name) is var name &&
+                                                       (name.Contains("TARGET") || name.Contains("TGT"))) ?? targets.FirstOrDefault();
         var sale = data.Measures.FirstOrDefault(measure => measure.Kind == MeasureKind.Sale);
         var total = data.Entities.Sum(entity => entity.Values[main.Index]);
         var ranked = data.Entities.OrderByDescending(entity => entity.Values[main.Index]).ToList();
