@@ -30,7 +30,8 @@ public static class ChartImageRenderer
         canvas.DrawText(chart.Title, 16, 24, SKTextAlign.Left, titleFont, textPaint);
 
         var series = chart.Series.Where(item => item.Points.Count > 0).ToList();
-        if (series.Count > 1 && chart.Kind != ChartKind.Pie)
+        // Pie and Pareto draw only the first series, so they need no legend.
+        if (series.Count > 1 && chart.Kind is not (ChartKind.Pie or ChartKind.Pareto))
         {
             DrawLegend(canvas, series.Select(item => (item.Name, ParseColor(item.Color))).ToList(), width, font, textPaint);
         }
