@@ -27,12 +27,6 @@ internal sealed class FlotingReportSystemForm : Form
     private CustomDisplayRequest _request;
     private System.Windows.Forms.Timer? _autoCloseTimer;
 
-    [System.Runtime.InteropServices.DllImport("user32.dll")]
-    private static extern bool ReleaseCapture();
-
-    [System.Runtime.InteropServices.DllImport("user32.dll")]
-    private static extern IntPtr SendMessage(IntPtr hWnd, int msg, int wParam, int lParam);
-
     public FlotingReportSystemForm(CustomDisplayRequest request, bool isSingleInstanceOwner)
     {
         _request = request;
@@ -251,13 +245,13 @@ internal sealed class FlotingReportSystemForm : Form
             Padding = Padding.Empty,
             BackColor = titleBar.BackColor
         };
-        buttons.Controls.Add(BuildTitleButton("⚙", (_, _) => OpenSettings()));
-        buttons.Controls.Add(BuildTitleButton("×", (_, _) =>
+        buttons.Controls.Add(FlotingSettingsForm.BuildTitleButton("⚙", (_, _) => OpenSettings(), Font.FontFamily));
+        buttons.Controls.Add(FlotingSettingsForm.BuildTitleButton("×", (_, _) =>
         {
             // Closed by hand, so the copy is not started again until it is opened.
             _memoryStore.WriteFlotingDisplayOpenState(_request.CopyKey, false);
             Close();
-        }));
+        }, Font.FontFamily));
 
         _titleLabel.Text = _request.Title;
         _titleLabel.Dock = DockStyle.Fill;
@@ -271,26 +265,6 @@ internal sealed class FlotingReportSystemForm : Form
         titleBar.Controls.Add(_titleLabel);
         titleBar.Controls.Add(buttons);
         return titleBar;
-    }
-
-    private Button BuildTitleButton(string text, EventHandler onClick)
-    {
-        var button = new Button
-        {
-            Text = text,
-            Width = 22,
-            Height = 20,
-            Margin = Padding.Empty,
-            Padding = Padding.Empty,
-            FlatStyle = FlatStyle.Flat,
-            TabStop = false,
-            ForeColor = Color.White,
-            BackColor = Color.FromArgb(38, 50, 61),
-            Font = new Font(Font.FontFamily, 7.5F, FontStyle.Bold)
-        };
-        button.FlatAppearance.BorderSize = 0;
-        button.Click += onClick;
-        return button;
     }
 
     private void OpenSettings()
@@ -323,7 +297,7 @@ internal sealed class FlotingReportSystemForm : Form
             return;
         }
 
-        ReleaseCapture();
-        SendMessage(Handle, 0xA1, Htcaption, 0);
+        FlotingSettingsForm.ReleaseCapture();
+        FlotingSettingsForm.SendMessage(Handle, 0xA1, Htcaption, 0);
     }
 }

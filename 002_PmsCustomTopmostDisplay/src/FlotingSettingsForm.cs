@@ -36,10 +36,10 @@ internal sealed class FlotingSettingsForm : Form
     private Point _dragStartPoint;
 
     [System.Runtime.InteropServices.DllImport("user32.dll")]
-    private static extern bool ReleaseCapture();
+    internal static extern bool ReleaseCapture();
 
     [System.Runtime.InteropServices.DllImport("user32.dll")]
-    private static extern IntPtr SendMessage(IntPtr hWnd, int msg, int wParam, int lParam);
+    internal static extern IntPtr SendMessage(IntPtr hWnd, int msg, int wParam, int lParam);
 
     public FlotingSettingsForm(CustomDisplayRequest activeRequest, Action<CustomDisplayRequest> applyActiveRequest)
     {
@@ -755,12 +755,12 @@ internal sealed class FlotingSettingsForm : Form
             Padding = Padding.Empty,
             BackColor = titleBar.BackColor
         };
-        buttons.Controls.Add(BuildTitleButton("_", (_, _) => WindowState = FormWindowState.Minimized));
+        buttons.Controls.Add(BuildTitleButton("_", (_, _) => WindowState = FormWindowState.Minimized, Font.FontFamily));
         _maximizeButton = BuildTitleButton(
             "□",
-            (_, _) => ToggleMaximize());
+            (_, _) => ToggleMaximize(), Font.FontFamily);
         buttons.Controls.Add(_maximizeButton);
-        buttons.Controls.Add(BuildTitleButton("×", (_, _) => Close()));
+        buttons.Controls.Add(BuildTitleButton("×", (_, _) => Close(), Font.FontFamily));
 
         var title = new Label
         {
@@ -779,7 +779,7 @@ internal sealed class FlotingSettingsForm : Form
         return titleBar;
     }
 
-    private Button BuildTitleButton(string text, EventHandler onClick)
+    internal static Button BuildTitleButton(string text, EventHandler onClick, FontFamily fontFamily)
     {
         var button = new Button
         {
@@ -792,7 +792,7 @@ internal sealed class FlotingSettingsForm : Form
             TabStop = false,
             ForeColor = Color.White,
             BackColor = Color.FromArgb(38, 50, 61),
-            Font = new Font(Font.FontFamily, 7.5F, FontStyle.Bold)
+            Font = new Font(fontFamily, 7.5F, FontStyle.Bold)
         };
         button.FlatAppearance.BorderSize = 0;
         button.Click += onClick;
