@@ -163,8 +163,9 @@ public abstract class ManagementOverallReportBase : IReportHandler
             .Where(row => !string.IsNullOrWhiteSpace(JalvanoReportHelpers.ReadText(row, dimensionIndex)) &&
                           !JalvanoReportHelpers.Normalize(JalvanoReportHelpers.ReadText(row, dimensionIndex)).Contains("TOTAL"))
             .ToList();
+        var kinds = headers.Select(KindOf).ToList();
         var measures = headers
-            .Select((header, index) => new Measure(index, sheet.Headers[index].Trim(), KindOf(header)))
+            .Select((header, index) => new Measure(index, sheet.Headers[index].Trim(), kinds[index]))
             .Where(measure => measure.Index != dimensionIndex && !SerialHeaders.Contains(headers[measure.Index]) &&
                               rows.Any(row => JalvanoReportHelpers.TryReadNumber(row[measure.Index], out _)))
             .ToList();
@@ -174,7 +175,7 @@ public abstract class ManagementOverallReportBase : IReportHandler
             .Select(group => new Entity(group.Key, Enumerable.Range(0, headers.Count).Select(index =>
             {
                 var values = group.Select(row => JalvanoReportHelpers.ReadNumber(row, index)).ToList();
-                return KindOf(headers[index]) == MeasureKind.Ratio ? values.Average() : values.Sum();
+                return kinds[index] == MeasureKind.Ratio ? values.Average() : values.Sum();
             }).ToArray()))
             .ToList();
         return new SheetData(dimensionIndex, measures, entities);
