@@ -9,13 +9,14 @@ public class RuleTests
     [Fact]
     public void ReadersFindTheHeaderRowBelowTheTitleAndTypeTheValues()
     {
-        var csv = Exports.Read("bills.csv", "Bill Register,,\n\"From 01/04/24\",,\nS.NO,BILL DATE,PARTY NAME,PARTY NAME\n1,02/04/24,\"Apollo, Pune\",x\n,,,\n2,oops,Medplus,1234.50\n");
+        var csv = Exports.Read("bills.csv", "Bill Register,,\n\"From 01/04/24\",,\nS.NO,BILL DATE,PARTY NAME,PARTY NAME\n1,01/02/2024,\"Apollo, Pune\",12.8\n,,,\n2,oops,Medplus,1234.50\n");
         Assert.Equal(("Bill Register From 01/04/24", 3), (csv.Title, csv.HeaderRowNumber));
         Assert.Equal(["S.NO", "BILL DATE", "PARTY NAME", "PARTY NAME"], csv.Headers);
         Assert.Equal(["S.NO", "BILL DATE", "PARTY NAME", "PARTY NAME 2"], csv.Table.Columns.Cast<System.Data.DataColumn>().Select(column => column.ColumnName));
         Assert.Equal(2, csv.Table.Rows.Count);
         Assert.Equal("Apollo, Pune", csv.Table.Rows[0][2]);
-        Assert.Equal(new DateTime(2024, 4, 2), JalvanoReportHelpers.ParseHeaderDate((string)csv.Table.Rows[0][1]));
+        Assert.Equal(new DateTime(2024, 2, 1).ToString(), csv.Table.Rows[0][1]);
+        Assert.Equal(12.8m, JalvanoReportHelpers.ReadNumber(csv.Table.Rows[0], 3));
         Assert.Equal(1234.5m, JalvanoReportHelpers.ReadNumber(csv.Table.Rows[1], 3));
 
         var path = Exports.Write("register.xlsx", "");

@@ -224,18 +224,19 @@ public sealed class CsvReportReader
         if (string.IsNullOrWhiteSpace(value))
             return string.Empty;
 
-        // Dates are tried before numbers so a value like "01/02/2024" stays a date; which day and
-        // month it means depends on the current culture.
-        if (DateTime.TryParse(value, CultureInfo.CurrentCulture, DateTimeStyles.None, out var date))
-            return date;
-
-        // The invariant culture is the fallback when the current culture rejects the value, e.g. a
-        // "1234.50" under a culture that uses a comma for decimals.
+        // Numbers are tried before dates because the date parser also takes "12.8" or "2,200";
+        // a value like "01/02/2024" is no number, so it still becomes a date below. The invariant
+        // culture is the fallback when the current culture rejects the value, e.g. a "1234.50"
+        // under a culture that uses a comma for decimals.
         if (double.TryParse(value, NumberStyles.Any, CultureInfo.CurrentCulture, out var number) ||
             double.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out number))
         {
             return number;
         }
+
+        // Which day and month a date means depends on the current culture.
+        if (DateTime.TryParse(value, CultureInfo.CurrentCulture, DateTimeStyles.None, out var date))
+            return date;
 
         return value;
     }
