@@ -1,3 +1,4 @@
+using System.Globalization;
 using PmsReportPrototype.Reports;
 
 namespace PmsReportPrototype.Engine.Tests;
@@ -28,6 +29,22 @@ public class AnalyticsReportTests
             Assert.Equal([ChartKind.Bar, ChartKind.Pareto], result.Sections[0].Charts.Select(chart => chart.Kind));
             Assert.Equal(ChartKind.GroupedBar, result.Sections[1].Charts.Single().Kind);
             Assert.Equal(2, result.Sections[3].Table!.Rows.Count);
+        }
+
+        // Its own title wins over an earlier sibling that accepts the content, and a Month of dates
+        // is no measure. The invariant culture writes those dates as "04/01/2025 00:00:00", whose
+        // digits read as a number.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+        try
+        {
+            var byTitle = Exports.Generate<ManagementCompByEntityAsmReport>("export.csv",
+                "Management Comparative-Comp.By Entity-ASM\nASM,Month,Sale,Growth %\nRavi,Apr-2025,1000,11.12\nSunil,Apr-2025,500,6.5\n");
+            Assert.Equal(["ASM", "Sale", "Growth %"], byTitle.Sections[^1].Table!.Columns.Cast<System.Data.DataColumn>().Select(column => column.ColumnName));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
         }
     }
 

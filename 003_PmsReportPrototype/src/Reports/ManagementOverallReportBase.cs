@@ -14,16 +14,31 @@ public abstract class ManagementOverallReportBase : IReportHandler
 {
     private static readonly string[] SerialHeaders = ["SNO", "SRNO", "SLNO", "SN", "NO"];
 
+    // One of each report built on this base, to tell whether a title names any of them.
+    private static readonly ManagementOverallReportBase[] Reports = typeof(ManagementOverallReportBase).Assembly.GetTypes()
+        .Where(type => type.IsSubclassOf(typeof(ManagementOverallReportBase)) && !type.IsAbstract)
+        .Select(type => (ManagementOverallReportBase)Activator.CreateInstance(type)!)
+        .ToArray();
+
     public abstract string ReportName { get; }
     protected abstract string ReportTitle { get; }
     protected abstract string DimensionLabel { get; }
     protected abstract string[] DimensionCandidates { get; }
 
+    /// <summary>
+    /// Content alone counts only when the file name and title name none of these reports, so an
+    /// earlier report does not take a sheet whose title names a later one.
+    /// </summary>
     public bool CanHandle(ExcelSheet sheet)
     {
+        var nameAndTitle = JalvanoReportHelpers.Normalize(sheet.FileName + " " + sheet.Title);
+        if (NamesReport(nameAndTitle))
+        {
+            return true;
+        }
+
         var data = LoadData(sheet);
-        return NamesReport(JalvanoReportHelpers.Normalize(sheet.FileName + " " + sheet.Title)) ||
-               (data.DimensionIndex >= 0 && data.Measures.Count > 0);
+        return !Reports.Any(report => report.NamesReport(nameAndTitle)) && data.DimensionIndex >= 0 && data.Measures.Count > 0;
     }
 
     /// <summary>
@@ -164,10 +179,16 @@ public abstract class ManagementOverallReportBase : IReportHandler
                           !JalvanoReportHelpers.Normalize(JalvanoReportHelpers.ReadText(row, dimensionIndex)).Contains("TOTAL"))
             .ToList();
         var kinds = headers.Select(KindOf).ToList();
+        // The readers keep a date (a Month of "Apr-2025") as text whose digits read as a number, so
+        // a cell that is no number but a date, as the readers decide it, does not make a measure.
+        static bool IsDate(object cell) => cell.ToString() is var text &&
+            !double.TryParse(text, NumberStyles.Any, CultureInfo.CurrentCulture, out _) &&
+            !double.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out _) &&
+            DateTime.TryParse(text, CultureInfo.CurrentCulture, DateTimeStyles.None, out _);
         var measures = headers
             .Select((header, index) => new Measure(index, sheet.Headers[index].Trim(), kinds[index]))
             .Where(measure => measure.Index != dimensionIndex && !SerialHeaders.Contains(headers[measure.Index]) &&
-                              rows.Any(row => JalvanoReportHelpers.TryReadNumber(row[measure.Index], out _)))
+                              rows.Any(row => JalvanoReportHelpers.TryReadNumber(row[measure.Index], out _) && !IsDate(row[measure.Index])))
             .ToList();
         // Repeated names (one line per month, say) add up; ratios are averaged instead.
         var entities = rows
