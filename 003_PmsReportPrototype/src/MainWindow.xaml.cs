@@ -1,6 +1,7 @@
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Microsoft.Win32;
@@ -88,7 +89,17 @@ public partial class MainWindow : Window
 
             if (section.Table is not null)
             {
-                ReportPanel.Children.Add(new DataGrid { ItemsSource = section.Table.DefaultView, IsReadOnly = true, MaxHeight = 360, AutoGenerateColumns = true });
+                var grid = new DataGrid { ItemsSource = section.Table.DefaultView, IsReadOnly = true, MaxHeight = 360, AutoGenerateColumns = true };
+                // A binding path reads "/", ".", "(" and "[" as path syntax, so a column such as
+                // "Avg / Bill" binds through its column's descriptor, which takes any name.
+                grid.AutoGeneratingColumn += static (_, e) =>
+                {
+                    if (e.Column is DataGridBoundColumn column)
+                    {
+                        column.Binding = new Binding { Path = new PropertyPath(e.PropertyDescriptor) };
+                    }
+                };
+                ReportPanel.Children.Add(grid);
             }
         }
     }
