@@ -218,7 +218,7 @@ public sealed class CsvReportReader
         return table;
     }
 
-    private static object ParseValue(string value)
+    internal static object ParseValue(string value)
     {
         // Blank cells become an empty string, not DBNull, so every cell holds a value.
         if (string.IsNullOrWhiteSpace(value))

@@ -37,8 +37,13 @@ public abstract class ManagementOverallReportBase : IReportHandler
             return true;
         }
 
+        if (Reports.Any(report => report.NamesReport(nameAndTitle)))
+        {
+            return false;
+        }
+
         var data = LoadData(sheet);
-        return !Reports.Any(report => report.NamesReport(nameAndTitle)) && data.DimensionIndex >= 0 && data.Measures.Count > 0;
+        return data.DimensionIndex >= 0 && data.Measures.Count > 0;
     }
 
     /// <summary>
@@ -180,11 +185,8 @@ public abstract class ManagementOverallReportBase : IReportHandler
             .ToList();
         var kinds = headers.Select(KindOf).ToList();
         // The readers keep a date (a Month of "Apr-2025") as text whose digits read as a number, so
-        // a cell that is no number but a date, as the readers decide it, does not make a measure.
-        static bool IsDate(object cell) => cell.ToString() is var text &&
-            !double.TryParse(text, NumberStyles.Any, CultureInfo.CurrentCulture, out _) &&
-            !double.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out _) &&
-            DateTime.TryParse(text, CultureInfo.CurrentCulture, DateTimeStyles.None, out _);
+        // a cell that the CSV reader's own typing gives as a date does not make a measure.
+        static bool IsDate(object cell) => CsvReportReader.ParseValue(cell.ToString() ?? "") is DateTime;
         var measures = headers
             .Select((header, index) => new Measure(index, sheet.Headers[index].Trim(), kinds[index]))
             .Where(measure => measure.Index != dimensionIndex && !SerialHeaders.Contains(headers[measure.Index]) &&
