@@ -19,17 +19,23 @@ public class ReportOutputTests
     {
         var result = Exports.Generate<InventoryPurchaseAllReport>("purchase.csv", PurchaseCsv);
         var path = Path.Combine(Path.GetTempPath(), "pms-report-tests", Guid.NewGuid().ToString("N"), "purchase.html");
+        var currentDirectory = Environment.CurrentDirectory;
         ReportBranding.SetCompanyName("Acme & Sons");
         try
         {
             new HtmlReportService().Save(result, path);
+            // A bare file name, as --output-html may give, is written to the current folder.
+            Environment.CurrentDirectory = Path.GetDirectoryName(path)!;
+            new HtmlReportService().Save(result, "bare.html");
         }
         finally
         {
             ReportBranding.SetCompanyName(null);
+            Environment.CurrentDirectory = currentDirectory;
         }
 
         var html = File.ReadAllText(path);
+        Assert.Equal(html, File.ReadAllText(Path.Combine(Path.GetDirectoryName(path)!, "bare.html")));
         Assert.Equal("Rs 4,130", result.Metric("Total purchase"));
         Assert.Contains("<h1>Inventory Purchase All Analysis</h1>", html);
         Assert.Contains("<span>Acme &amp; Sons</span>", html);

@@ -18,6 +18,17 @@ public class RuleTests
         Assert.Equal(new DateTime(2024, 2, 1).ToString(), csv.Table.Rows[0][1]);
         Assert.Equal(12.8m, JalvanoReportHelpers.ReadNumber(csv.Table.Rows[0], 3));
         Assert.Equal(1234.5m, JalvanoReportHelpers.ReadNumber(csv.Table.Rows[1], 3));
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
+        try
+        {
+            // With a comma for decimals and a dot for groups, a dot-decimal amount is still 1234.5.
+            Assert.Equal(1234.5d.ToString(), Exports.Read("bills.csv", "S.NO,BILL DATE,PARTY NAME\n2,oops,1234.50\n").Table.Rows[0][2]);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
 
         var path = Exports.Write("register.xlsx", "");
         using (var workbook = new XLWorkbook())

@@ -225,11 +225,13 @@ public sealed class CsvReportReader
             return string.Empty;
 
         // Numbers are tried before dates because the date parser also takes "12.8" or "2,200";
-        // a value like "01/02/2024" is no number, so it still becomes a date below. The invariant
-        // culture is the fallback when the current culture rejects the value, e.g. a "1234.50"
-        // under a culture that uses a comma for decimals.
-        if (double.TryParse(value, NumberStyles.Any, CultureInfo.CurrentCulture, out var number) ||
-            double.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out number))
+        // a value like "01/02/2024" is no number, so it still becomes a date below. The current
+        // culture is tried first without group separators, so a "1234.50" under a culture that
+        // uses a comma for decimals and a dot for groups is not read as 123450: the invariant
+        // culture reads it, and the current culture's own grouping, e.g. "1.234,50", comes last.
+        if (double.TryParse(value, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var number) ||
+            double.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out number) ||
+            double.TryParse(value, NumberStyles.Any, CultureInfo.CurrentCulture, out number))
         {
             return number;
         }

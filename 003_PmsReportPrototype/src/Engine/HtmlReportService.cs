@@ -14,7 +14,8 @@ public sealed class HtmlReportService
     {
         // GetDirectoryName returns null for a root path and an empty string for a bare file name;
         // both fall back to the current directory so CreateDirectory gets a usable argument.
-        Directory.CreateDirectory(Path.GetDirectoryName(path) ?? ".");
+        var directory = Path.GetDirectoryName(path);
+        Directory.CreateDirectory(string.IsNullOrEmpty(directory) ? "." : directory);
         File.WriteAllText(path, BuildHtml(report, pdfPath), Encoding.UTF8);
     }
 

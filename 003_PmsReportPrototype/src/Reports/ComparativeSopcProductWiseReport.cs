@@ -163,15 +163,17 @@ public sealed class ComparativeSopcProductWiseReport : IReportHandler
         var result = new Dictionary<string, decimal>(StringComparer.OrdinalIgnoreCase);
         foreach (DataRow row in sheet.Table.Rows)
         {
-            // Trailing colons are stripped so "CLOSING STOCK AMT :" and "CLOSING STOCK AMT" map to
-            // the same key; the dictionary ignores case, and a repeated label keeps the last
-            // value.
+            // A summary label is stored under its fixed name, so "CLOSING STOCK AMT :" and
+            // "Closing  Stock Amt." map to the key the lookups use; a repeated label keeps the
+            // last value.
             var label = ReadText(row, "PRODUCT NAME").Trim().TrimEnd(':').Trim();
             if (IsSummaryLabel(label))
-                result[label] = JalvanoReportHelpers.ReadNumber(row, 1);
+                result[SummaryLabels.First(summaryLabel => Normalize(summaryLabel) == Normalize(label))] = JalvanoReportHelpers.ReadNumber(row, 1);
         }
         return result;
     }
+
+    private static readonly string[] SummaryLabels = ["OPENING STOCK AMT", "TOTAL PURCHASE DURING PERIOD", "TOTAL SALES DURING PERIOD", "CLOSING STOCK AMT"];
 
     private static bool IsSummaryLabel(string value)
     {
@@ -264,15 +266,15 @@ public sealed class ComparativeSopcProductWiseReport : IReportHandler
     private static System.Data.DataTable BuildStockRiskTable(IReadOnlyList<SopcProductRow> rows)
     {
         var table = CreateTable("Product", "Closing Stock", "Stock / Sales", "Stock / Purchase", "Closing Qty", "Signal");
-        // Sorting by stock/sales puts zero-sales rows (ratio 0) at the bottom, so they are usually
-        // cut by Take(25) even when they hold stock.
-        foreach (var item in rows.OrderByDescending(r => Divide(r.ClosingStockAmount, r.SalesAmount)).Take(25))
+        // Zero sales gives ratio 0 via Divide, so products holding stock with no sales are put
+        // first, ahead of the stock/sales order, rather than cut by Take(25).
+        foreach (var item in rows.OrderByDescending(r => r.SalesAmount == 0 && r.ClosingStockAmount > 0).ThenByDescending(r => Divide(r.ClosingStockAmount, r.SalesAmount)).Take(25))
         {
             var ratio = Divide(item.ClosingStockAmount, item.SalesAmount);
             // Thresholds apply to closing stock divided by sales amount: 100 stock on 80 sales is
-            // 1.25, "High stock lock"; 60 on 80 is 0.75, "Watch". Zero sales gives ratio 0 via
-            // Divide, so such products land in "Normal" here.
-            var signal = ratio >= 1m ? "High stock lock" : ratio >= .75m ? "Watch" : "Normal";
+            // 1.25, "High stock lock"; 60 on 80 is 0.75, "Watch". Stock with no sales at all is the
+            // worst lock, so it is "High stock lock" too.
+            var signal = ratio >= 1m || (item.SalesAmount == 0 && item.ClosingStockAmount > 0) ? "High stock lock" : ratio >= .75m ? "Watch" : "Normal";
             table.Rows.Add(item.Product, Inr(item.ClosingStockAmount), Percent(ratio), Percent(Divide(item.ClosingStockAmount, item.PurchaseAmount)), FormatQuantity(item.ClosingStockQuantity), signal);
         }
         return table;

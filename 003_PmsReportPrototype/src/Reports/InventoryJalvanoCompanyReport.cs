@@ -31,6 +31,12 @@ public sealed class InventoryJalvanoCompanyReport : IReportHandler
         }
 
         var dateTotals = JalvanoReportHelpers.SumByDate(rows.Select(row => row.Values));
+        // Without a header that parses as a date there is no movement and no period to show.
+        if (dateTotals.Count == 0)
+        {
+            throw new InvalidOperationException("No date columns found in the JALVANO company-wise file.");
+        }
+
         var totalMovement = dateTotals.Values.Sum();
         // A day counts as active only when its total across all companies is greater than zero.
         // Zero and negative days are excluded from the average, median and volatility.
@@ -145,7 +151,7 @@ public sealed class InventoryJalvanoCompanyReport : IReportHandler
         }
 
         // Rows come back sorted by total, largest first. Generate depends on a non-empty list here
-        // so that MaxBy and Min/Max over dates have values to work on.
+        // so that MaxBy has values to work on.
         return result.OrderByDescending(row => row.Total).ToList();
     }
 

@@ -28,6 +28,13 @@ public sealed class InventoryJalvanoPartyReport : IReportHandler
         }
 
         var dateTotals = JalvanoReportHelpers.SumByDate(rows.Select(row => row.NetValues));
+        // dateTotals has a key only if some NETAMT column has a date header; without one there is
+        // no net amount and no period to show.
+        if (dateTotals.Count == 0)
+        {
+            throw new InvalidOperationException("No dated NET AMT columns found in the JALVANO party-wise file.");
+        }
+
         var totalNet = dateTotals.Values.Sum();
         // A party counts as active when its total net is positive, not when it has any positive
         // day.
@@ -53,8 +60,6 @@ public sealed class InventoryJalvanoPartyReport : IReportHandler
             new("Median active day", JalvanoReportHelpers.Inr(medianNet))
         };
 
-        // dateTotals has at least one key only if some date column parsed. With rows present but
-        // no NETAMT date columns, Min and Max on the empty key set throw.
         var period = $"{dateTotals.Keys.Min():dd MMM yyyy} - {dateTotals.Keys.Max():dd MMM yyyy}";
         var sections = new List<ReportSection>
         {

@@ -37,7 +37,7 @@ public sealed class InventorySalesmanOutstandingReport : IReportHandler
         var due = rows.Sum(r => r.Due);
         // First() cannot fail here, because Generate returns early when there are no rows. Ties on
         // due keep the first group in row order.
-        var routeSummary = rows.GroupBy(r => r.PartySalesmanRoute)
+        var routeSummary = rows.GroupBy(r => r.PartySalesmanRoute, StringComparer.OrdinalIgnoreCase)
             .Select(g => new RouteSummary(g.Key, g.Count(), g.Sum(r => r.Gross), g.Sum(r => r.Due)))
             .OrderByDescending(s => s.Due)
             .First();
@@ -183,7 +183,7 @@ public sealed class InventorySalesmanOutstandingReport : IReportHandler
                 new ReportSeries(
                     "Due",
                     "#2E5E8C",
-                    rows.GroupBy(r => r.PartySalesmanRoute)
+                    rows.GroupBy(r => r.PartySalesmanRoute, StringComparer.OrdinalIgnoreCase)
                         .OrderByDescending(g => g.Sum(r => r.Due))
                         .Take(12)
                         .Select(g => new ReportPoint(ShortLabel(g.Key), g.Sum(r => r.Due)))
@@ -195,7 +195,7 @@ public sealed class InventorySalesmanOutstandingReport : IReportHandler
     private static DataTable BuildRouteTable(IReadOnlyList<SalesmanOutstandingRow> rows)
     {
         var table = JalvanoReportHelpers.CreateTable("Route / Salesman", "Bills", "Gross", "Due", "Due Rate", "Average Due");
-        foreach (var group in rows.GroupBy(r => r.PartySalesmanRoute).OrderByDescending(g => g.Sum(r => r.Due)))
+        foreach (var group in rows.GroupBy(r => r.PartySalesmanRoute, StringComparer.OrdinalIgnoreCase).OrderByDescending(g => g.Sum(r => r.Due)))
         {
             var gross = group.Sum(r => r.Gross);
             var due = group.Sum(r => r.Due);
