@@ -37,6 +37,9 @@ internal sealed class FlotingReportSystemForm : Form
         Location = new Point(20, 20);
         ClientSize = new Size(340, 120);
         MinimumSize = new Size(160, 60);
+        // The right and bottom padding keep the docked controls off the edges that WndProc turns
+        // into resize edges, so hit tests there reach the form.
+        Padding = new Padding(0, 0, ResizeGripSize, ResizeGripSize);
         ShowInTaskbar = false;
         TopMost = request.TopMost;
         BackColor = Color.White;

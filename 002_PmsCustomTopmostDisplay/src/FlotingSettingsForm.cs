@@ -55,6 +55,9 @@ internal sealed class FlotingSettingsForm : Form
         FormBorderStyle = FormBorderStyle.None;
         MinimumSize = new Size(620, 420);
         ClientSize = new Size(820, 520);
+        // The padding keeps the docked controls off the edge band, so hit tests there reach the
+        // form and WndProc can turn them into resize edges.
+        Padding = new Padding(ResizeGripSize);
         Font = new Font("Segoe UI", 8F);
 
         var root = new TableLayoutPanel
@@ -704,7 +707,7 @@ internal sealed class FlotingSettingsForm : Form
                 startInfo.ArgumentList.Add($"{value.Label}={value.Value}");
             }
 
-            Process.Start(startInfo);
+            Process.Start(startInfo)?.Dispose();
         }
         catch
         {
@@ -729,10 +732,15 @@ internal sealed class FlotingSettingsForm : Form
             startInfo.ArgumentList.Add("--copy");
             startInfo.ArgumentList.Add(copyKey);
             startInfo.ArgumentList.Add("--close");
-            Process.Start(startInfo);
+            Process.Start(startInfo)?.Dispose();
         }
         catch
         {
+            MessageBox.Show(
+                "Could not close the floating copy " + copyKey + ".",
+                "Floting Settings",
+                MessageBoxButtons.OK,
+                MessageBoxIcon.Warning);
         }
     }
 
@@ -841,8 +849,8 @@ internal sealed class FlotingSettingsForm : Form
         }
 
         var point = PointToClient(Cursor.Position);
-        // A 6-pixel band inside each client edge acts as a resize border, since the form has no
-        // border of its own. Corners are tested before single edges.
+        // The 6-pixel band of padding inside each client edge acts as a resize border, since the
+        // form has no border of its own. Corners are tested before single edges.
         var left = point.X <= ResizeGripSize;
         var right = point.X >= ClientSize.Width - ResizeGripSize;
         var top = point.Y <= ResizeGripSize;

@@ -15,6 +15,7 @@ public class PanelTests
 
             Assert.Equal(new[] { "Status", "Status", "Busy", "Party", "Party", "ABC", "Other Info", "Amount", "1200" }, ShownTexts(form));
             Assert.Equal(("Counter 1", 40, 300), (form.Text, form.Left, form.Width));
+            Assert.Null(form.GetChildAtPoint(new System.Drawing.Point(form.ClientSize.Width - 2, form.ClientSize.Height - 2)));
         }
 
         var store = new FlotingMemoryStore();

@@ -29,6 +29,8 @@ public class SettingsFormTests
         displayBoxes[1].Checked = false;
         controls.OfType<TextBox>().First().Text = "Counter 9";
         form.Show();
+        // The edge band is the borderless form's own, so it can act as a resize edge.
+        Assert.Null(form.GetChildAtPoint(new System.Drawing.Point(form.ClientSize.Width - 2, form.ClientSize.Height / 2)));
         controls.OfType<Button>().Single(button => button.Text == "Apply All").PerformClick();
 
         var store = new FlotingMemoryStore();

@@ -206,11 +206,20 @@ namespace PmsCustomTopmostDisplay.Production
             // Copying to a unique temp name keeps a half-written copy from ever replacing the
             // working file.
             var tempPath = Path.Combine(directory, baseName + ".tmp-" + Guid.NewGuid().ToString("N") + extension);
-            CopyDatabase(sourcePath, tempPath);
+            try
+            {
+                CopyDatabase(sourcePath, tempPath);
 
-            // Stamping the source time on the copy lets WorkingCopyNeedsRefresh compare times
-            // directly on the next start.
-            File.SetLastWriteTimeUtc(tempPath, File.GetLastWriteTimeUtc(sourcePath));
+                // Stamping the source time on the copy lets WorkingCopyNeedsRefresh compare times
+                // directly on the next start.
+                File.SetLastWriteTimeUtc(tempPath, File.GetLastWriteTimeUtc(sourcePath));
+            }
+            catch
+            {
+                // A copy that failed part way is removed, so failed refreshes leave no temp files.
+                File.Delete(tempPath);
+                throw;
+            }
 
             try
             {
@@ -234,6 +243,11 @@ namespace PmsCustomTopmostDisplay.Production
 
                 File.Move(tempPath, versionedPath);
                 return versionedPath;
+            }
+            finally
+            {
+                // Once either move has succeeded the temp file is gone; otherwise it is removed here.
+                File.Delete(tempPath);
             }
         }
 
