@@ -50,7 +50,7 @@ public static class RuntimeGlobalErrorHandler
             DateTime now = DateTime.Now;
             string baseDirectory = AppContext.BaseDirectory;
             string jsonLogPath = Path.Combine(baseDirectory, "ErrorLog.txt");
-            string originalLogPath = Path.Combine(baseDirectory, "ErrorLogMessage.txt");
+            string messageLogPath = Path.Combine(baseDirectory, "ErrorLogMessage.txt");
             Process currentProcess = Process.GetCurrentProcess();
 
             var record = new
@@ -66,7 +66,7 @@ public static class RuntimeGlobalErrorHandler
             {
                 WriteIndented = true
             });
-            string original =
+            string message =
                 $"{now:yyyy-MM-dd HH:mm:ss.fff}: {currentProcess.ProcessName}: {context}: {exception.GetType().FullName}: {exception.Message}{Environment.NewLine}{exception}{Environment.NewLine}{Environment.NewLine}";
 
             // One lock keeps concurrent callers from interleaving records and keeps the two files
@@ -74,7 +74,7 @@ public static class RuntimeGlobalErrorHandler
             lock (SyncRoot)
             {
                 File.AppendAllText(jsonLogPath, json + Environment.NewLine);
-                File.AppendAllText(originalLogPath, original);
+                File.AppendAllText(messageLogPath, message);
             }
         }
         catch
