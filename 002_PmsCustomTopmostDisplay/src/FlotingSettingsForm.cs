@@ -85,9 +85,8 @@ internal sealed class FlotingSettingsForm : Form
         {
             editors.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F / ManagedCopies.Length));
             // BuildCopyEditor runs before the column index is worked out, so _editors already
-            // holds the new copy. With two copies ColumnCount is 2, so the index is _editors.Count
-            // - 1: "A" lands in column 0 and "B" in column 1.
-            editors.Controls.Add(BuildCopyEditor(copyKey), editors.ColumnCount - ManagedCopies.Length + _editors.Count - 1, 0);
+            // holds the new copy: "A" lands in column 0 and "B" in column 1.
+            editors.Controls.Add(BuildCopyEditor(copyKey), _editors.Count - 1, 0);
         }
 
         var layout = new TableLayoutPanel

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Microsoft.Data.Sqlite;
 using PmsCustomTopmostDisplay.Memory;
 
 namespace PmsCustomTopmostDisplay.Production
@@ -55,17 +54,15 @@ namespace PmsCustomTopmostDisplay.Production
                 values.Add(new CustomDisplayValue("Party ID", request.PartyId));
             }
 
-            string currentRate;
             if (enabledMetrics.Contains("current_rate") &&
-                request.SaleFields.TryGetValue("rate", out currentRate) &&
+                request.SaleFields.TryGetValue("rate", out var currentRate) &&
                 !string.IsNullOrWhiteSpace(currentRate))
             {
                 values.Add(new CustomDisplayValue("Current Rate", currentRate));
             }
 
-            string currentDiscount;
             if (enabledMetrics.Contains("current_discount") &&
-                request.SaleFields.TryGetValue("discount", out currentDiscount) &&
+                request.SaleFields.TryGetValue("discount", out var currentDiscount) &&
                 !string.IsNullOrWhiteSpace(currentDiscount))
             {
                 values.Add(new CustomDisplayValue("Current Disc", currentDiscount));
@@ -97,8 +94,7 @@ namespace PmsCustomTopmostDisplay.Production
         /// </summary>
         private static void AddSaleField(List<CustomDisplayValue> values, CustomDisplayRequest request, string key, string label)
         {
-            string value;
-            if (request.SaleFields.TryGetValue(key, out value) && !string.IsNullOrWhiteSpace(value))
+            if (request.SaleFields.TryGetValue(key, out var value) && !string.IsNullOrWhiteSpace(value))
             {
                 values.Add(new CustomDisplayValue(label, value));
             }
