@@ -90,13 +90,13 @@ public partial class App : Application
         var htmlService = new HtmlReportService();
         var pdfService = new PdfReportService();
         var sheet = reader.Read(startupRequest.FilePath);
-        var driver = engine.Detect(sheet, startupRequest.ReportKey);
-        if (driver is null)
+        var handler = engine.Detect(sheet, startupRequest.ReportKey);
+        if (handler is null)
         {
             throw new InvalidOperationException("No supported report type detected for this export file.");
         }
 
-        var result = driver.Generate(sheet);
+        var result = handler.Generate(sheet);
 
         // The PDF is written before the HTML, which also gets the PDF path, blank or not. With
         // neither output option, detection and generation still run and can still fail.

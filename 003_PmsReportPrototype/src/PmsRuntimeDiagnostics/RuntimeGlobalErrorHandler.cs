@@ -47,7 +47,7 @@ public static class RuntimeGlobalErrorHandler
             var process = Process.GetCurrentProcess();
             // Each entry goes to two files: an indented JSON record and a plain-text block with
             // the full exception. Timestamps use local time.
-            var line = JsonSerializer.Serialize(new
+            var json = JsonSerializer.Serialize(new
             {
                 dt = now.ToString("yyyy-MM-dd HH:mm:ss.fff"),
                 process = process.ProcessName,
@@ -64,7 +64,7 @@ public static class RuntimeGlobalErrorHandler
             // process. It does not coordinate with other processes.
             lock (SyncRoot)
             {
-                File.AppendAllText(errorLogFile, line + Environment.NewLine);
+                File.AppendAllText(errorLogFile, json + Environment.NewLine);
                 File.AppendAllText(messageLogFile, message);
             }
         }

@@ -32,7 +32,7 @@ public sealed class AnalysisCollectionCompanyWiseReport : IReportHandler
         var total = rows.Sum(r => r.Amount);
         var parties = rows.Select(r => r.Party).Distinct(StringComparer.OrdinalIgnoreCase).Count();
         var cities = rows.Select(r => r.City).Where(c => !string.IsNullOrWhiteSpace(c)).Distinct(StringComparer.OrdinalIgnoreCase).Count();
-        var paymentModes = rows.Select(r => r.SalesExecutive).Where(e => !string.IsNullOrWhiteSpace(e)).Distinct(StringComparer.OrdinalIgnoreCase).Count();
+        var paymentGroups = rows.Select(r => r.SalesExecutive).Where(e => !string.IsNullOrWhiteSpace(e)).Distinct(StringComparer.OrdinalIgnoreCase).Count();
         // First() is safe here because Generate has already rejected an empty row list. Grouping
         // is case-sensitive, unlike the distinct party count above it.
         var topParty = rows.GroupBy(r => r.Party).Select(g => new { Party = g.Key, Amount = g.Sum(r => r.Amount) }).OrderByDescending(x => x.Amount).First();
@@ -53,7 +53,7 @@ public sealed class AnalysisCollectionCompanyWiseReport : IReportHandler
                 new ReportMetric("Entries", rows.Count.ToString(CultureInfo.InvariantCulture)),
                 new ReportMetric("Parties", parties.ToString(CultureInfo.InvariantCulture)),
                 new ReportMetric("Cities", cities.ToString(CultureInfo.InvariantCulture)),
-                new ReportMetric("Payment groups", paymentModes.ToString(CultureInfo.InvariantCulture)),
+                new ReportMetric("Payment groups", paymentGroups.ToString(CultureInfo.InvariantCulture)),
                 new ReportMetric("Top party", topParty.Party),
                 new ReportMetric("Average collection", JalvanoReportHelpers.Inr(average)),
                 new ReportMetric("Median collection", JalvanoReportHelpers.Inr(median))
@@ -481,7 +481,7 @@ public sealed class AnalysisCollectionCompanyWiseReport : IReportHandler
         // collected than was invoiced.
         foreach (var row in rows.Where(r => r.InvoiceAmount > 0).OrderByDescending(r => Math.Abs(r.Amount - r.InvoiceAmount)).Take(25))
         {
-            table.Rows.Add(row.Date.ToString("dd MMM yyyy"), row.Party, row.MoneyNumber, JalvanoReportHelpers.Inr(row.Amount), JalvanoReportHelpers.Inr(row.InvoiceAmount), JalvanoReportHelpers.Inr(row.Amount - row.InvoiceAmount), row.InvoiceReference);
+            table.Rows.Add(row.Date.ToString("dd MMM yyyy"), row.Party, row.ReceiptNumber, JalvanoReportHelpers.Inr(row.Amount), JalvanoReportHelpers.Inr(row.InvoiceAmount), JalvanoReportHelpers.Inr(row.Amount - row.InvoiceAmount), row.InvoiceReference);
         }
 
         return table;
@@ -540,7 +540,7 @@ public sealed class AnalysisCollectionCompanyWiseReport : IReportHandler
     private sealed record CollectionRow(
         DateTime Date,
         string Party,
-        string MoneyNumber,
+        string ReceiptNumber,
         decimal Amount,
         string PaymentMode,
         string ChequeNumber,

@@ -134,7 +134,7 @@ public sealed class InventoryJalvanoPartyReport : IReportHandler
                 item.Index
             })
             .Where(item => item.Date.HasValue)
-            .Select(item => (item.Date!.Value, item.Index))
+            .Select(item => (Date: item.Date!.Value, item.Index))
             .ToList();
 
         var rows = new List<PartyRow>();
@@ -154,7 +154,7 @@ public sealed class InventoryJalvanoPartyReport : IReportHandler
             {
                 // Adds rather than assigns, so two NETAMT columns under the same date are summed
                 // into one value for that day.
-                values[dateColumn.Value] = values.GetValueOrDefault(dateColumn.Value) + JalvanoReportHelpers.ReadNumber(row, dateColumn.Index);
+                values[dateColumn.Date] = values.GetValueOrDefault(dateColumn.Date) + JalvanoReportHelpers.ReadNumber(row, dateColumn.Index);
             }
 
             rows.Add(new PartyRow(name, city, values));

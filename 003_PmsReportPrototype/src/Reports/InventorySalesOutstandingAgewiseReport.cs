@@ -204,17 +204,17 @@ public sealed class InventorySalesOutstandingAgewiseReport : IReportHandler
         // Shares in this table are taken against positive dues only, which matches the "Positive
         // dues" metric.
         var positive = parties.Where(p => p.Total > 0).Sum(p => p.Total);
-        void row(string label, decimal value)
+        void AddRow(string label, decimal value)
         {
             table.Rows.Add(label, JalvanoReportHelpers.Inr(value), JalvanoReportHelpers.Percent(value, positive));
         }
-        row("30 DAYS", parties.Sum(p => p.Days30));
-        row("31-0 DAYS", parties.Sum(p => p.Days31To0));
-        row("1-60 DAYS", parties.Sum(p => p.Days1To60));
-        row("> 60 DAYS", parties.Sum(p => p.Over60Days));
+        AddRow("30 DAYS", parties.Sum(p => p.Days30));
+        AddRow("31-0 DAYS", parties.Sum(p => p.Days31To0));
+        AddRow("1-60 DAYS", parties.Sum(p => p.Days1To60));
+        AddRow("> 60 DAYS", parties.Sum(p => p.Over60Days));
         // This row holds the net total, credits included, and is divided by positive dues. Its
         // share can therefore be below 100% when credit balances exist.
-        row("TOTAL", parties.Sum(p => p.Total));
+        AddRow("TOTAL", parties.Sum(p => p.Total));
         return table;
     }
 

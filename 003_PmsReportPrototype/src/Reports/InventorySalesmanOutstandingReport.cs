@@ -37,7 +37,7 @@ public sealed class InventorySalesmanOutstandingReport : IReportHandler
         var due = rows.Sum(r => r.Due);
         // First() cannot fail here, because Generate returns early when there are no rows. Ties on
         // due keep the first group in row order.
-        var routeSummary = rows.GroupBy(r => r.PartySalesmanRoute, StringComparer.OrdinalIgnoreCase)
+        var topRoute = rows.GroupBy(r => r.PartySalesmanRoute, StringComparer.OrdinalIgnoreCase)
             .Select(g => new RouteSummary(g.Key, g.Count(), g.Sum(r => r.Gross), g.Sum(r => r.Due)))
             .OrderByDescending(s => s.Due)
             .First();
@@ -50,7 +50,7 @@ public sealed class InventorySalesmanOutstandingReport : IReportHandler
             new("CH/DD collected", JalvanoReportHelpers.Inr(cheque)),
             new("Bills", rows.Count.ToString(CultureInfo.InvariantCulture)),
             new("Routes / salesman", rows.Select(r => r.PartySalesmanRoute).Distinct(StringComparer.OrdinalIgnoreCase).Count().ToString(CultureInfo.InvariantCulture)),
-            new("Top due route", routeSummary.Name),
+            new("Top due route", topRoute.Name),
             new("Due rate", JalvanoReportHelpers.Percent(due, gross))
         };
 
@@ -65,7 +65,7 @@ public sealed class InventorySalesmanOutstandingReport : IReportHandler
                 new ReportSection
                 {
                     Title = "1. Route / salesman due",
-                    Narrative = $"{routeSummary.Name} has the highest due amount at {JalvanoReportHelpers.Inr(routeSummary.Due)}.",
+                    Narrative = $"{topRoute.Name} has the highest due amount at {JalvanoReportHelpers.Inr(topRoute.Due)}.",
                     Charts = [BuildDueChart(rows)],
                     Table = BuildRouteTable(rows)
                 },

@@ -55,11 +55,11 @@ public sealed class SalesmanCollectionSummaryReport : IReportHandler
         // Only positive totals feed the statistics, so zero or negative reps do not pull down the
         // average, median or deviation. The list is sorted ascending before it is passed to
         // Median.
-        var valueRows = rows.Select(row => row.Total).Where(value => value > 0).Order().ToList();
+        var positiveTotals = rows.Select(row => row.Total).Where(value => value > 0).Order().ToList();
         // Average() throws on an empty sequence, so an empty list reports 0 instead.
-        var average = valueRows.Count == 0 ? 0m : valueRows.Average();
-        var median = JalvanoReportHelpers.Median(valueRows);
-        var sd = JalvanoReportHelpers.StandardDeviation(valueRows);
+        var average = positiveTotals.Count == 0 ? 0m : positiveTotals.Average();
+        var median = JalvanoReportHelpers.Median(positiveTotals);
+        var sd = JalvanoReportHelpers.StandardDeviation(positiveTotals);
 
         return new ReportResult
         {

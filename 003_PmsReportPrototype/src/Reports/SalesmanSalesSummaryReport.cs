@@ -107,9 +107,9 @@ public sealed class SalesmanSalesSummaryReport : IReportHandler
         // Uses the same quantity/amount stride as GetSalesmanPairs, but only recognises the exact
         // amount headers listed below. A sheet can therefore have pairs without passing this
         // check.
-        for (var amountColumn = 3; amountColumn + 1 < columns.Count; amountColumn += 2)
+        for (var quantityColumn = 3; quantityColumn + 1 < columns.Count; quantityColumn += 2)
         {
-            var amountHeader = JalvanoReportHelpers.Normalize(columns[amountColumn + 1].ColumnName);
+            var amountHeader = JalvanoReportHelpers.Normalize(columns[quantityColumn + 1].ColumnName);
             if (amountHeader is "AMT" or "AMT2" or "AMT3" or "AMT4" or "AMT5") return true;
         }
 

@@ -458,11 +458,11 @@ public sealed class StockBatchWiseReport : IReportHandler
         // Quartiles are medians of the lower and upper halves, and the middle value is excluded
         // when the count is odd. For example, with 7 values the first 3 give Q1 and the last 3
         // give Q3.
-        var lower = JalvanoReportHelpers.Median(values.Take(values.Count / 2).ToList());
-        var upper = JalvanoReportHelpers.Median(values.Skip((values.Count + 1) / 2).ToList());
+        var q1 = JalvanoReportHelpers.Median(values.Take(values.Count / 2).ToList());
+        var q3 = JalvanoReportHelpers.Median(values.Skip((values.Count + 1) / 2).ToList());
         // Only the high fence is used, so low-value batches are never flagged. For example, Q1 =
         // 100 and Q3 = 300 give a fence of 300 + 1.5 × 200 = 600.
-        var highFence = upper + 1.5m * (upper - lower);
+        var highFence = q3 + 1.5m * (q3 - q1);
         foreach (var row in rows.Where(r => r.ClosingAmount > highFence).OrderByDescending(r => r.ClosingAmount).Take(25))
             table.Rows.Add(row.ProductName, row.Batch, row.Supplier, JalvanoReportHelpers.Inr(row.ClosingAmount), "High-value stock outlier");
         if (table.Rows.Count == 0)
