@@ -42,7 +42,7 @@ public sealed class AccountTrialBalanceReport : IReportHandler
         var biggestDebit = data.Ledgers.OrderByDescending(l => l.ClosingDebit).First();
         var biggestCredit = data.Ledgers.OrderByDescending(l => l.ClosingCredit).First();
 
-        var result = new ReportResult
+        return new ReportResult
         {
             Title = "Trial Balance Analysis",
             ReportName = ReportName,
@@ -113,8 +113,6 @@ public sealed class AccountTrialBalanceReport : IReportHandler
                 }
             ]
         };
-
-        return result;
     }
 
     /// <summary>

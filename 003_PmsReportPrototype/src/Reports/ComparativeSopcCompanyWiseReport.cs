@@ -68,9 +68,6 @@ public sealed class ComparativeSopcCompanyWiseReport : IReportHandler
         var stockTotal = summary.GetValueOrDefault("CL STOCK AMT", rows.Sum(r => r.ClosingStockAmount));
         var collectionTotal = summary.GetValueOrDefault("TOTAL COLLECTION", rows.Sum(r => r.Collections));
         var openingStockTotal = summary.GetValueOrDefault("OP STOCK AMT", rows.Sum(r => r.OpeningStockAmount));
-        // The payment total is fetched but discarded; payments appear only in the reconciliation
-        // table.
-        _ = summary.GetValueOrDefault("TOTAL PAYMENT", rows.Sum(r => r.Payments));
         // Outstandings have no summary label in IsSummaryLabel, so this total is always the sum of
         // the company rows.
         var outstandingTotal = rows.Sum(r => r.Outstandings);

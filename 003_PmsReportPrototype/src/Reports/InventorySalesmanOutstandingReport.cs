@@ -18,7 +18,7 @@ public sealed class InventorySalesmanOutstandingReport : IReportHandler
                                     && headerSet.Contains("DUE");
         // Any sheet carrying the four outstanding columns is accepted, whatever its title. A
         // salesman-wise summary title is accepted even without them.
-        return title.Contains("SALESMANWISESUMMARY") || (title.Contains("SALESMANOUTSTANDING") && hasOutstandingColumns) || hasOutstandingColumns;
+        return title.Contains("SALESMANWISESUMMARY") || hasOutstandingColumns;
     }
 
     public ReportResult Generate(ExcelSheet sheet)

@@ -152,7 +152,7 @@ internal static class JalvanoReportHelpers
 
         var text = clean.ToString();
         // A lone sign is treated as empty so the caller rejects it instead of parsing it.
-        if (text.Length <= 1 && text is { } single && single is "-" or "+")
+        if (text is "-" or "+")
             return "";
 
         return text;
